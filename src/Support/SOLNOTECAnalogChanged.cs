@@ -1,0 +1,7 @@
+namespace SOLNOTEC.Support
+{
+    /// <summary>
+    /// A new analog value.
+    /// </summary>
+    public delegate void SOLNOTECAnalogChanged(ushort analog);
+}
