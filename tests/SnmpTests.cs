@@ -42,6 +42,23 @@ namespace SOLNOTEC.Tests
             Assert.Contains("no answer", snmp.lastError);
         }
 
+        [Fact]
+        public void GetAnsweredWithABadPacketGivesNull()
+        {
+            using var agent = new System.Net.Sockets.UdpClient(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 0));
+            var port = ((System.Net.IPEndPoint)agent.Client.LocalEndPoint).Port;
+            System.Threading.Tasks.Task.Run(() =>
+            {
+                var from = new System.Net.IPEndPoint(0, 0);
+                agent.Receive(ref from);
+                agent.Send(new byte[] { 0x30, 0x03, 0x02, 0x01, 0x01 }, 5, from);
+            });
+            using var snmp = new SOLNOTECSnmp { timeoutMs = 1000, retries = 0 };
+
+            Assert.Null(snmp.Get("127.0.0.1", "public", Oids, SOLNOTECSnmpVersion.V2c, port));
+            Assert.Contains("response", snmp.lastError);
+        }
+
         [Theory]
         [InlineData("1", "1.3.6.1.4.1.8072.9999.9999.7", "127.0.0.1")]
         [InlineData("2c", "1.3.6.1.4.1.8072.9999.9999.8", "")]
@@ -54,6 +71,9 @@ namespace SOLNOTEC.Tests
             using (var other = new SOLNOTECSnmpTrapListener(port))
                 Assert.False(other.Start());
 
+            using (var udp = new System.Net.Sockets.UdpClient())
+                foreach (var junk in new[] { new byte[0], new byte[] { 0x30, 0x05, 0x02 } })
+                    udp.Send(junk, junk.Length, "127.0.0.1", port);
             Trap(version, port);
             Assert.True(WaitFor(() => traps.Count == 1));
             traps.TryPeek(out var trap);

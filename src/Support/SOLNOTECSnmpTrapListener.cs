@@ -77,11 +77,10 @@ namespace SOLNOTEC.Support
             while (dSocket == socket)
             {
                 EndPoint kFrom = new IPEndPoint(IPAddress.Any, 0);
-                SOLNOTECSnmpTrap kTrap;
+                int kLength;
                 try
                 {
-                    int kLength = socket.ReceiveFrom(kBuffer, ref kFrom);
-                    kTrap = parse(kBuffer.Take(kLength).ToArray(), ((IPEndPoint)kFrom).Address.ToString());
+                    kLength = socket.ReceiveFrom(kBuffer, ref kFrom);
                 }
                 catch (Exception ex) when (ex is SocketException || ex is ObjectDisposedException)
                 {
@@ -90,7 +89,13 @@ namespace SOLNOTEC.Support
                         return;
                     continue;
                 }
-                catch (FormatException ex)
+
+                SOLNOTECSnmpTrap kTrap;
+                try
+                {
+                    kTrap = parse(kBuffer.Take(kLength).ToArray(), ((IPEndPoint)kFrom).Address.ToString());
+                }
+                catch (Exception ex) when (ex is FormatException || ex is ArgumentOutOfRangeException)
                 {
                     onConsole?.Invoke($"{nameof(SOLNOTECSnmpTrapListener)}: bad packet from {kFrom}: {ex.Message}");
                     continue;
