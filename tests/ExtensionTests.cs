@@ -47,8 +47,7 @@ namespace SOLNOTEC.Tests
             public bool Ticking()
             {
                 var before = ticks;
-                Thread.Sleep(300);
-                return ticks > before;
+                return UpsStandIn.WaitFor(() => ticks > before, 2000);
             }
         }
 
