@@ -206,13 +206,13 @@ namespace SOLNOTEC.Support
                     dTimer = new Timer(rampTimeMs) { AutoReset = true };
                     dTimer.Elapsed += (sender, e) =>
                     {
-                        // The generation check and the adjustment use separate lock sections.
-                        // Ticks stop once stopTimer changes dTimerId.
-                        lock (dSyncLock)
-                            if (timerId != dTimerId)
-                                return;
+                        // The generation check and the adjustment share one lock section, so a
+                        // Stop or a new Ramp cannot come between them. Ticks stop once stopTimer
+                        // changes dTimerId.
                         lock (dSyncLock)
                         {
+                            if (timerId != dTimerId)
+                                return;
                             // Adjust
                             dAnalog = increment ? (ushort)Math.Min(dAnalog + rampSteps, target) : (ushort)Math.Max(dAnalog - rampSteps, target);
 
