@@ -24,22 +24,17 @@ namespace SOLNOTEC.SDK.Device
 
         protected virtual CPLLCSDKExtensionUIButtonList newList(string item, int number)
         {
-            return new CPLLCSDKExtensionUIButtonList(ekt(), eku().coverType, 100, item, number);
+            return new CPLLCSDKExtensionUIButtonList(getOwner(), getDevice().coverType, 100, item, number);
         }
-
-        /// <summary>
-        /// The device.
-        /// </summary>
-        protected SOLNOTECBaseDevice baz() => dDevice;
 
         /// <summary>
         /// The owner.
         /// </summary>
-        protected ICPLLCOwner ekt() => dOwner;
+        protected ICPLLCOwner getOwner() => dOwner;
 
         /// <summary>
-        /// The device as a button list device.
+        /// The button list device.
         /// </summary>
-        protected SOLNOTECListButtonsDevice eku() => dDevice;
+        protected SOLNOTECListButtonsDevice getDevice() => dDevice;
     }
 }

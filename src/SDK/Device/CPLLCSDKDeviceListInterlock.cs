@@ -13,14 +13,14 @@ namespace SOLNOTEC.SDK.Device
 		{
 			get
 			{
-				CPLLCSDKExtensionUIListInterlock cPLLCSDKExtensionUIListInterlock = _list as CPLLCSDKExtensionUIListInterlock;
+				CPLLCSDKExtensionUIListInterlock interlockList = _list as CPLLCSDKExtensionUIListInterlock;
 				// Returns an empty string, never null, when the list is of another type or has no
 				// current choice.
-				if (cPLLCSDKExtensionUIListInterlock == null)
+				if (interlockList == null)
 				{
 					return string.Empty;
 				}
-				return cPLLCSDKExtensionUIListInterlock.Current ?? string.Empty;
+				return interlockList.Current ?? string.Empty;
 			}
 		}
 
@@ -31,15 +31,15 @@ namespace SOLNOTEC.SDK.Device
 
 		protected override CPLLCSDKExtensionUIButtonList newList(string item, int number)
 		{
-			onConsole?.Invoke($"{baz().Name} CPLLCSDKDeviceListInterlock {item} : {number}");
-			return new CPLLCSDKExtensionUIListInterlock(ekt(), eku().coverType, 100, item, number);
+			onConsole?.Invoke($"{getDevice().Name} CPLLCSDKDeviceListInterlock {item} : {number}");
+			return new CPLLCSDKExtensionUIListInterlock(getOwner(), getDevice().coverType, 100, item, number);
 		}
 
 		public void setMode(string mode)
 		{
 			// The message is logged even when the list is not an interlock list; in that case the
 			// mode change below is skipped without notice.
-			onConsole?.Invoke(baz().Name + " CPLLCSDKDeviceListInterlock setMode : " + mode);
+			onConsole?.Invoke(getDevice().Name + " CPLLCSDKDeviceListInterlock setMode : " + mode);
 			(_list as CPLLCSDKExtensionUIListInterlock)?.setMode(mode);
 		}
 	}
