@@ -127,7 +127,7 @@ namespace SOLNOTEC.SDK.SnmpUps.Platform
             // Callback options
             if (isTesting)
                 ConfigurationBuilder.onConsole = toConsole;
-            ConfigurationBuilder.onException = new Action<string, Exception>(onException);
+            ConfigurationBuilder.onException = onException;
 
             // Configuration setup, one step for the IP addresses
             ConfigurationBuilder.addStep(Strings.stepIPAddress);
@@ -190,7 +190,7 @@ namespace SOLNOTEC.SDK.SnmpUps.Platform
                     onEnd();
 
                     // Request early results
-                    foreach (var ies in getIpAddresses().Where(x => x.isIPAddress))
+                    foreach (var ies in getIpAddresses().Where(x => x.isActive))
                     {
                         // The threshold is set on each active monitor before it is linked.
                         ies.UpsDevice.lowRuntimeMinutes = lowRuntimeMinutes;
@@ -222,27 +222,27 @@ namespace SOLNOTEC.SDK.SnmpUps.Platform
                 if (ipList.Any(x => x.Key == ies.ip))
                 {
                     var port = ipList.First(x => x.Key == ies.ip).Value;
-                    // Clearing ipAddress when the port changes or the entry was inactive forces
+                    // Clearing linkedSettings when the port changes or the entry was inactive forces
                     // initiateConnection to relink. An unchanged entry with the same community and
                     // rate is skipped.
-                    var flag = port != ies.port || !ies.isIPAddress;
+                    var relink = port != ies.port || !ies.isActive;
                     ies.port = port;
-                    ies.isIPAddress = true;
-                    if (flag)
-                        ies.ipAddress = null;
+                    ies.isActive = true;
+                    if (relink)
+                        ies.linkedSettings = null;
                     continue;
                 }
 
                 // Entries that are already inactive were disposed earlier and are left alone.
-                if (!ies.isIPAddress)
+                if (!ies.isActive)
                     continue;
 
                 // Held so that deactivation cannot interleave with an initiateConnection call in
                 // progress on the same entry.
                 lock (ies.objSync)
                 {
-                    ies.isIPAddress = false;
-                    ies.ipAddress = null;
+                    ies.isActive = false;
+                    ies.linkedSettings = null;
                     ies.UpsDevice.Dispose();
                 }
             }
@@ -296,13 +296,13 @@ namespace SOLNOTEC.SDK.SnmpUps.Platform
                     UpsDevice = new SOLNOTEC.Devices.SOLNOTECUpsMib()
                 };
 
-                newIes.UpsDevice.onException = new Action<string, Exception>(onException);
-                newIes.UpsDevice.onError = new Action<string>(onError);
+                newIes.UpsDevice.onException = onException;
+                newIes.UpsDevice.onError = onError;
                 newIes.UpsDevice.onInvalidIP = () => onError($"{Strings.Domain}: invalid IP address {ipAddress}");
                 // onAdd carries the entry so the sensor can be matched against that monitor's
                 // OnBattery. onUpdate only forwards the device.
                 newIes.UpsDevice.onAdd = device => onNewSensor(newIes, device);
-                newIes.UpsDevice.onUpdate = device => onNewSensor(device);
+                newIes.UpsDevice.onUpdate = device => onSensorUpdate(device);
                 newIes.UpsDevice.setConsole(onConsole);
 
                 // Published only after all callbacks are wired, so snapshots never see a
@@ -329,17 +329,17 @@ namespace SOLNOTEC.SDK.SnmpUps.Platform
                 lock (ies.objSync)
                 {
                     var polledCommunity = dPublicCommunity;
-                    if (dIsDisposed || polledCommunity == null || !ies.isIPAddress)
+                    if (dIsDisposed || polledCommunity == null || !ies.isActive)
                         return;
 
-                    // ipAddress holds this community@rate text, not an address. For example,
+                    // linkedSettings holds this community@rate text. For example,
                     // community "abc" with 30-second polling gives "abc@30"; a match means the
                     // entry is already linked with these settings.
-                    var address = $"{polledCommunity}@{pollingRate}";
-                    if (address == ies.ipAddress)
+                    var settings = $"{polledCommunity}@{pollingRate}";
+                    if (settings == ies.linkedSettings)
                         return;
 
-                    ies.ipAddress = address;
+                    ies.linkedSettings = settings;
                     ies.UpsDevice.pollingSeconds = pollingRate;
                     // A port of 0 falls back to 161, the standard SNMP port, while Link itself
                     // receives the raw port.
@@ -386,11 +386,11 @@ namespace SOLNOTEC.SDK.SnmpUps.Platform
                     // Identity, not equality, decides the role. The monitor's own OnBattery
                     // instance gets on-battery keys and names; any other sensor gets low-battery
                     // ones.
-                    var ipSensor = object.ReferenceEquals((object)sensor, (object)ies.UpsDevice.OnBattery)
+                    var pairedSensor = object.ReferenceEquals(sensor, ies.UpsDevice.OnBattery)
                         ? new CPLLCSDKPairedBinarySensor(this, sensor, isTesting, Strings.onBatteryPairedKeySubstring, Support.Strings.onBatteryPairedNameDesc)
                         : new CPLLCSDKPairedBinarySensor(this, sensor, isTesting, Strings.lowBatteryPairedKeySubstring, Support.Strings.lowBatteryPairedNameDesc);
 
-                    establishPairedDevice(ipSensor, sensor, ipSensor.UxCategory);
+                    establishPairedDevice(pairedSensor, sensor, pairedSensor.UxCategory);
                     onEnd();
                 }
             }
@@ -404,9 +404,9 @@ namespace SOLNOTEC.SDK.SnmpUps.Platform
         /// Reached through onUpdate for later changes. Null devices and calls after Dispose are
         /// dropped.
         /// </summary>
-        private void onNewSensor(SOLNOTEC.BaseClass.SOLNOTECBaseDevice device)
+        private void onSensorUpdate(SOLNOTEC.BaseClass.SOLNOTECBaseDevice device)
         {
-            onConsole?.Invoke($"{Strings.Domain}:{nameof(onNewSensor)}[{device?.ID}]");
+            onConsole?.Invoke($"{Strings.Domain}:{nameof(onSensorUpdate)}[{device?.ID}]");
 
             if (dIsDisposed || device == null)
                 return;
@@ -417,13 +417,13 @@ namespace SOLNOTEC.SDK.SnmpUps.Platform
             }
             catch (Exception ex)
             {
-                onException(nameof(onNewSensor), ex);
+                onException(nameof(onSensorUpdate), ex);
             }
         }
 
         /// <summary>
         /// Per-address state shared between configuration threads and thread-pool link work.
-        /// isIPAddress marks whether the address is still configured, and ipAddress holds the last
+        /// isActive marks whether the address is still configured, and linkedSettings holds the last
         /// linked community@rate text, with null meaning a relink is needed.
         /// </summary>
         private sealed class platformIPAndState
@@ -431,8 +431,8 @@ namespace SOLNOTEC.SDK.SnmpUps.Platform
             public string ip;
             public volatile int port;
             public SOLNOTEC.Devices.SOLNOTECUpsMib UpsDevice;
-            public volatile string ipAddress;
-            public volatile bool isIPAddress = true;
+            public volatile string linkedSettings;
+            public volatile bool isActive = true;
             public readonly object objSync = new object();
         }
     }
