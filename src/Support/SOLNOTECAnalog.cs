@@ -257,12 +257,12 @@ namespace SOLNOTEC.Support
         /// <summary>
         /// Convenience method to go from Crestron (0-65535) to percentage (0-100).
         /// </summary>
-        public static ushort FromCrestron(ushort percentage)
+        public static ushort FromCrestron(ushort analog)
         {
-            if (percentage == 65535)
+            if (analog == Crestron100Percent)
                 return 100;
             // Rounds to nearest: 329 gives 1, 328 gives 0, and 65142 gives 99.
-            return (ushort)((percentage / (float)Crestron1Percent) + 0.5f);
+            return (ushort)((analog / (float)Crestron1Percent) + 0.5f);
         }
 
         /// <summary>
@@ -276,7 +276,7 @@ namespace SOLNOTEC.Support
 
             // Example: 5 in 0..10 mapped to 0..100 gives 50. The result is truncated toward zero,
             // and inputs outside the range extrapolate.
-            return (short)((float)(value - inLow) / (float)(inHigh - inLow) * (outHigh - outLow) + outLow);
+            return (short)((float)(value - inLow) / (inHigh - inLow) * (outHigh - outLow) + outLow);
         }
 
         public ushort IncrementCrestron(ushort percentage)
@@ -308,7 +308,7 @@ namespace SOLNOTEC.Support
         /// <summary>
         /// Single strategy for driving the internal functionality.
         /// </summary>
-        private void raise(bool b)
+        private void raise(bool up)
         {
             // The first step is applied at once. If there is room for more, a one-shot timer fires
             // after startTimer, then re-arms every incrementTimer until Min or Max is reached or
@@ -316,7 +316,7 @@ namespace SOLNOTEC.Support
             lock (dSyncLock)
             {
                 stopTimer();
-                if (incrementNextStep(b))
+                if (incrementNextStep(up))
                 {
                     var timerId = dTimerId;
                     // Intervals are kept at 1 ms or more, because System.Timers.Timer rejects a
@@ -330,7 +330,7 @@ namespace SOLNOTEC.Support
                                 return;
                             // Each tick takes one step and re-arms only if another step is
                             // possible.
-                            if (incrementNextStep(b))
+                            if (incrementNextStep(up))
                             {
                                 dTimer.Interval = Math.Max((int)incrementTimer, 1);
                                 dTimer.Start();
@@ -347,20 +347,20 @@ namespace SOLNOTEC.Support
         }
 
         // Move current analog, up or down, if possible; indicate if it is possible to repeat the increment.
-        private bool incrementNextStep(bool b)
+        private bool incrementNextStep(bool up)
         {
             // Called with dSyncLock held. Example: with Max 100 and a value of 99 going up, the
             // value becomes 100 and the result is false, so no timer is started.
             var analog = dAnalog;
             ushort next;
-            if (b)
+            if (up)
                 next = analog < Max ? (ushort)(analog + 1) : Max;
             else
                 next = analog > Min ? (ushort)(analog - 1) : Min;
 
             setAnalog(next);
 
-            if (!b)
+            if (!up)
                 return next > Min;
             else
                 return next < Max;
