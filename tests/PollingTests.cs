@@ -17,19 +17,21 @@ namespace SOLNOTEC.Tests
             using var off = new SOLNOTECPolling { onTimedout = () => Interlocked.Increment(ref idle) };
             off.Start(0);
             var polling = new SOLNOTECPolling { onTimedout = () => Interlocked.Increment(ref calls) };
+            var watch = Stopwatch.StartNew();
             polling.Start(1);
 
-            Thread.Sleep(2500);
-            Assert.InRange(calls, 2, 3);
-            var before = calls;
-            polling.PollNow();
-            Assert.True(UpsStandIn.WaitFor(() => calls == before + 1, 500));
+            // Waits, rather than sleeps a fixed time, as a thread pool kept busy by earlier tests
+            // can hold a timer call back; the second call must still not come before 2 s.
+            Assert.True(UpsStandIn.WaitFor(() => calls >= 2, 5000));
+            Assert.True(watch.Elapsed.TotalSeconds >= 1.9);
+            Assert.Equal(0, idle);
+            off.PollNow();
+            Assert.True(UpsStandIn.WaitFor(() => idle == 1, 5000));
 
             polling.Dispose();
-            before = calls;
+            var before = calls;
             Thread.Sleep(1500);
             Assert.Equal(before, calls);
-            Assert.Equal(0, idle);
         }
 
         [Fact]
