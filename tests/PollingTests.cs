@@ -21,7 +21,7 @@ namespace SOLNOTEC.Tests
             polling.Start(1);
 
             // Waits, rather than sleeps a fixed time, as a thread pool kept busy by earlier tests
-            // can hold a timer call back; the second call must still not come before 2 s.
+            // can hold a timer call back; the second call must still not come before about 2 s.
             Assert.True(UpsStandIn.WaitFor(() => calls >= 2, 5000));
             Assert.True(watch.Elapsed.TotalSeconds >= 1.9);
             Assert.Equal(0, idle);
@@ -32,6 +32,7 @@ namespace SOLNOTEC.Tests
             var before = calls;
             Thread.Sleep(1500);
             Assert.Equal(before, calls);
+            Assert.Equal(1, idle);
         }
 
         [Fact]
